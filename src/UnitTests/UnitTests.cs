@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using NUnit.Framework;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.IO;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Management.Common;
@@ -14,7 +14,7 @@ namespace UnitTests
     public class UnitTests
     {
         // Change these to your server
-        public readonly string ConnString = "Server=sqlhost.example;Initial Catalog=testSandbox;Integrated Security=True;";
+        public readonly string ConnString = Environment.GetEnvironmentVariable("AUDITGEN_CONNECTION") ?? "Server=sqlhost.example;Initial Catalog=testSandbox;Integrated Security=True;";
         public readonly string DB = "testSandbox";
 
         [Test]
