@@ -138,7 +138,8 @@ class P
     string Id() => At(i).K is 'w' or 'q' ? t[i++].V : throw Bad();
     int Num() => At(i).K == 'n' ? int.Parse(t[i++].V) : throw Bad();
     public (string S, string N) Name() { var n = new List<string> { Id() }; while (Take(".")) n.Add(Id()); return (n.Count > 1 ? n[^2] : "dbo", n[^1]); }
-    List<Func<Ctx, object>> List() { var l = new List<Func<Ctx, object>>(); do l.Add(Expr()); while (Take(",")); return l; }
+    // A comma-separated list of items.
+    List<T> Many<T>(Func<T> item) { var l = new List<T>(); do l.Add(item()); while (Take(",")); return l; }
     static bool Truth(object v) => v is true;
 
     public void Batch(bool run) { while (i < t.Count) if (!Take(";")) Stmt(run); }
@@ -160,7 +161,7 @@ class P
             case "EXEC": case "EXECUTE":
                 {
                     if (Take("(")) { var e = Expr(); Need(")"); if (run) new P(Db.Str(e(c)), c, null).Batch(true); break; }
-                    var proc = Id(); var a = List();
+                    var proc = Id(); var a = Many(Expr);
                     if (run) Proc(proc, a.Select(f => Db.Str(f(c))).ToArray(), a[1](c));
                     break;
                 }
@@ -168,14 +169,12 @@ class P
                 if (Take("SCHEMA"))
                 {
                     var s = Id();
-                    if (run && Db.Schemas.Any(x => Db.Eq(x, s))) throw new Err(2714, $"There is already an object named '{s}' in the database.");
+                    if (run && SchemaId(s) > 0) throw new Err(2714, $"There is already an object named '{s}' in the database.");
                     if (run) Db.Schemas.Add(s);
                 }
                 else if (Take("TABLE"))
                 {
-                    var (s, n) = Name(); Need("("); var cols = new List<Col>();
-                    do cols.Add(ColDef()); while (Take(","));
-                    Need(")");
+                    var (s, n) = Name(); Need("("); var cols = Many(ColDef); Need(")");
                     if (run) Db.Objs.Add(new Obj { Schema = Free(s, n), Name = n, Cols = cols });
                 }
                 else
@@ -183,8 +182,7 @@ class P
                     Need("TRIGGER");
                     if (start != 0) throw new Err(111, "'CREATE TRIGGER' must be the first statement in a query batch.");
                     var (_, n) = Name(); Need("ON"); var (s, tn) = Name(); Need("AFTER");
-                    do Id(); while (Take(","));
-                    Need("AS");
+                    Many(Id); Need("AS");
                     var body = t.Skip(i).ToList(); i = t.Count;
                     if (run) { var tb = Table(s, tn); Db.Objs.Add(new Obj { Schema = Free(tb.Schema, n), Name = n, On = tb, Body = body }); }
                 }
@@ -194,8 +192,8 @@ class P
                     bool tr = Take("TRIGGER"); if (!tr) Need("TABLE");
                     var (s, n) = Name();
                     if (!run) break;
-                    var ob = Db.Objs.Find(x => (x.On != null) == tr && Db.Eq(x.Schema, s) && Db.Eq(x.Name, n))
-                        ?? throw new Err(3701, $"Cannot drop the {(tr ? "trigger" : "table")} '{n}', because it does not exist or you do not have permission.");
+                    var ob = Find(s, n);
+                    if (ob == null || (ob.On != null) != tr) throw new Err(3701, $"Cannot drop the {(tr ? "trigger" : "table")} '{n}', because it does not exist or you do not have permission.");
                     Db.Objs.RemoveAll(x => x == ob || x.On == ob);
                     break;
                 }
@@ -213,7 +211,7 @@ class P
                     var (ts, tn) = Name();
                     if (Take("ADD"))
                     {
-                        var cols = new List<Col>(); do cols.Add(ColDef()); while (Take(","));
+                        var cols = Many(ColDef);
                         if (!run) break;
                         var tb = Table(ts, tn);
                         foreach (var col in cols)
@@ -225,7 +223,7 @@ class P
                     }
                     else if (Take("DROP"))
                     {
-                        Need("COLUMN"); var names = new List<string>(); do names.Add(Id()); while (Take(","));
+                        Need("COLUMN"); var names = Many(Id);
                         if (!run) break;
                         var tb = Table(ts, tn);
                         foreach (var col in names.Select(x => Column(tb, x)).ToList())
@@ -251,12 +249,12 @@ class P
             case "INSERT":
                 {
                     Take("INTO"); var (s, n) = Name(); List<string> names = null;
-                    if (Take("(")) { names = new(); do names.Add(Id()); while (Take(",")); Need(")"); }
+                    if (Take("(")) { names = Many(Id); Need(")"); }
                     Func<Ctx, List<object[]>> src;
                     if (Take("VALUES"))
                     {
                         var rows = new List<List<Func<Ctx, object>>>();
-                        do { Need("("); rows.Add(List()); Need(")"); } while (Take(","));
+                        do { Need("("); rows.Add(Many(Expr)); Need(")"); } while (Take(","));
                         src = x => rows.Select(r => r.Select(e => e(x)).ToArray()).ToList();
                     }
                     else { var q = Select(); src = x => q(x).Rows; }
@@ -340,14 +338,17 @@ class P
         };
     }
 
-    static Obj Table(string s, string n) => Db.Objs.Find(o => o.On == null && Db.Eq(o.Schema, s) && Db.Eq(o.Name, n)) ?? throw new Err(208, $"Invalid object name '{s}.{n}'.");
+    // Tables and triggers share one name space per schema.
+    static Obj Find(string s, string n) => Db.Objs.Find(o => Db.Eq(o.Schema, s) && Db.Eq(o.Name, n));
+    static int SchemaId(string s) => Db.Schemas.FindIndex(x => Db.Eq(x, s)) + 1;
+    static Obj Table(string s, string n) => Find(s, n) is { On: null } tb ? tb : throw new Err(208, $"Invalid object name '{s}.{n}'.");
     static Col Column(Obj tb, string n) => tb.Cols.Find(x => Db.Eq(x.Name, n)) ?? throw new Err(207, $"Invalid column name '{n}'.");
 
     // The schema, when it exists and holds no object of that name.
     static string Free(string s, string n)
     {
-        if (!Db.Schemas.Any(x => Db.Eq(x, s))) throw new Err(2760, $"The specified schema name \"{s}\" either does not exist or you do not have permission to use it.");
-        if (Db.Objs.Any(x => Db.Eq(x.Schema, s) && Db.Eq(x.Name, n))) throw new Err(2714, $"There is already an object named '{n}' in the database.");
+        if (SchemaId(s) == 0) throw new Err(2760, $"The specified schema name \"{s}\" either does not exist or you do not have permission to use it.");
+        if (Find(s, n) != null) throw new Err(2714, $"There is already an object named '{n}' in the database.");
         return s;
     }
 
@@ -422,15 +423,11 @@ class P
         {
             i += 2; var f = k.V.ToUpperInvariant();
             if (f == "UPDATE") { var n = Id(); Need(")"); return x => x.Upd?.Contains(n) == true; }
-            var a = Is(")") ? new() : List(); Need(")");
+            var a = Is(")") ? new() : Many(Expr); Need(")");
             if (f == "GETDATE") return _ => DateTime.Now;
-            if (f == "SCHEMA_ID") return x => { int s = Db.Schemas.FindIndex(y => Db.Eq(y, Db.Str(a[0](x)))); return s < 0 ? null : s + 1; };
+            if (f == "SCHEMA_ID") return x => SchemaId(Db.Str(a[0](x))) is int s and > 0 ? s : null;
             if (f != "OBJECT_ID") throw new Err(195, $"'{k.V}' is not a recognized built-in function name.");
-            return x =>
-            {
-                var (s, n) = new P(Db.Str(a[0](x)), null, null).Name();
-                return Db.Objs.Find(y => Db.Eq(y.Schema, s) && Db.Eq(y.Name, n))?.Id;
-            };
+            return x => { var (s, n) = new P(Db.Str(a[0](x)), null, null).Name(); return Find(s, n)?.Id; };
         }
         var name = Id(); while (Take(".")) name = Id();
         return x => x.Row != null && x.Row.TryGetValue(name, out var v) ? v : throw new Err(207, $"Invalid column name '{name}'.");
@@ -462,12 +459,11 @@ class P
     {
         if (Take("fn_listextendedproperty"))
         {
-            Need("("); var a = List(); Need(")");
+            Need("("); var a = Many(Expr); Need(")");
             return x =>
             {
                 var v = a.Select(f => Db.Str(f(x))).ToArray();
-                var tb = Db.Objs.Find(y => y.On == null && Db.Eq(y.Schema, v[2]) && Db.Eq(y.Name, v[4]));
-                return Mk(["objtype", "objname", "name", "value"], (tb?.Cols ?? []).SelectMany(col =>
+                return Mk(["objtype", "objname", "name", "value"], (Find(v[2], v[4])?.Cols ?? []).SelectMany(col =>
                     col.Props.Where(p => v[0] == "" || Db.Eq(p.Key, v[0])).Select(p => new object[] { "COLUMN", col.Name, p.Key, p.Value })));
             };
         }
