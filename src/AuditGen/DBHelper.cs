@@ -54,12 +54,9 @@ namespace AuditGen
                             collection[key] = new Dictionary<string, ColumnInfo>(StringComparer.OrdinalIgnoreCase);
                             Schemas[table] = reader.GetString(0);
                         }
-                        if (type == "decimal" || type == "numeric")
-                            collection[key][name] = new ColumnInfo(name, String.Format("{0}({1},{2})", type, reader[5], reader[6]));
-                        else if (reader.IsDBNull(4))
-                            collection[key][name] = new ColumnInfo(name, type);
-                        else
-                            collection[key][name] = new ColumnInfo(name, type, Convert.ToInt32(reader[4]));
+                        collection[key][name] = type == "decimal" || type == "numeric" ? new ColumnInfo(name, String.Format("{0}({1},{2})", type, reader[5], reader[6]))
+                            : reader.IsDBNull(4) ? new ColumnInfo(name, type)
+                            : new ColumnInfo(name, type, Convert.ToInt32(reader[4]));
                     }
                 }
 
@@ -113,14 +110,15 @@ namespace AuditGen
                 if (AuditTables.TryGetValue(table.Key, out found))
                 {
                     string foundSchema = Schemas[AuditPrefix + table.Key];
+                    string foundTable = getFullTableName(AuditPrefix + table.Key, foundSchema);
                     if (audited.Count == 0)
                     {
-                        output.WriteLine("DROP TABLE " + getFullTableName(AuditPrefix + table.Key, foundSchema));
+                        output.WriteLine("DROP TABLE " + foundTable);
                     }
                     else
                     {
                         if (!String.Equals(foundSchema, schema, StringComparison.OrdinalIgnoreCase))
-                            output.WriteLine("ALTER SCHEMA {0} TRANSFER {1}", Quote(schema), getFullTableName(AuditPrefix + table.Key, foundSchema));
+                            output.WriteLine("ALTER SCHEMA {0} TRANSFER {1}", Quote(schema), foundTable);
                         foreach (ColumnInfo column in found.Values)
                         {
                             if (!HistoryColumns.Contains(column.Name) && !audited.Any(c => String.Equals(c.Name, column.Name, StringComparison.OrdinalIgnoreCase)))
