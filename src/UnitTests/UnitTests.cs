@@ -591,7 +591,7 @@ namespace UnitTests
             ExecuteAudit("audit",false);
             hardCodedHelperAssertTablesExist1("audit", false, false, false, false);
             hardCodedHelperAssertColumnsExist2("audit", false, false, false);
-            hardCodedHelperAssertColumnsExist2("audit", "audit", false, false, false);
+            hardCodedHelperAssertColumnsExist2("Main2", "audit", false, false, false);
         }
 
         #region Helpers
