@@ -789,8 +789,7 @@ namespace UnitTests
 
         private void updateTable(string Name, string keyCol, object keyVal, int? col1, float? flt, string vc)
         {
-            string tableName = Name;
-            String commText = "UPDATE " + tableName + " SET ";
+            String commText = "UPDATE " + Name + " SET ";
             SqlCommand cmd = conn.CreateCommand();
             // At least one of col1, flt or vc must be given. Otherwise the text becomes "SET
             // WHERE" and is invalid. The commas are only added before the second and third
@@ -833,15 +832,15 @@ namespace UnitTests
         private void ExecNonQuery(string commText)
         {
             if(String.IsNullOrEmpty(commText)) return;
-            SqlCommand d = new SqlCommand(commText, conn);
-            d.ExecuteNonQuery();
+            SqlCommand cmd = new SqlCommand(commText, conn);
+            cmd.ExecuteNonQuery();
         }
 
         private object ExecScalar(string commText, params SqlParameter[] parameters)
         {
-            SqlCommand d = new SqlCommand(commText, conn);
-            d.Parameters.AddRange(parameters);
-            return d.ExecuteScalar();
+            SqlCommand cmd = new SqlCommand(commText, conn);
+            cmd.Parameters.AddRange(parameters);
+            return cmd.ExecuteScalar();
         }
 
         /// <summary>
