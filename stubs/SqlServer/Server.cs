@@ -24,7 +24,7 @@ static class Db
     {
         foreach (var f in args.Skip(1))
             foreach (var b in Regex.Split(File.ReadAllText(f), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
-                new P(b, new Ctx(null, Row(), null, null, null), null).Batch(true);
+                new Parser(b, new Ctx(null, Row(), null, null, null), null).Batch(true);
         var l = new TcpListener(IPAddress.Loopback, args.Length > 0 ? int.Parse(args[0]) : 14330);
         l.Start();
         Console.WriteLine("Listening on " + l.LocalEndpoint);
@@ -51,9 +51,9 @@ static class Db
                     const string name = "SQL Server stand-in";
                     w.Write(new byte[] { 0xE3, 8, 0, 7, 5, 9, 4, 0xD0, 0, 0x34, 0, 0xAD });
                     w.Write((ushort)(10 + 2 * name.Length)); w.Write(new byte[] { 1, 0x74, 0, 0, 4 });
-                    BVar(w, name); w.Write(new byte[] { 16, 0, 0, 0 }); P.Done(w, 0, 0, 0);
+                    BVar(w, name); w.Write(new byte[] { 16, 0, 0, 0 }); Parser.Done(w, 0, 0, 0);
                 }
-                else if (h[0] == 6) P.Done(w, 0x20, 0, 0);
+                else if (h[0] == 6) Parser.Done(w, 0x20, 0, 0);
                 else lock (Lock) Exec(m.ToArray(), h[0], w);
                 var d = o.ToArray();
                 for (int p = 0, n; p < d.Length; p += n)
@@ -79,14 +79,14 @@ static class Db
                 var v = Val(d, ref p);
                 if (sql == null) sql = (string)v; else if (name != "") prm[name] = v;
             }
-        try { new P(sql, new Ctx(null, prm, null, null, null), w).Batch(true); P.Done(w, 0, 0, 0); }
+        try { new Parser(sql, new Ctx(null, prm, null, null, null), w).Batch(true); Parser.Done(w, 0, 0, 0); }
         catch (Exception e)
         {
             var m = new MemoryStream(); var b = new BinaryWriter(m);
             b.Write((e as Err)?.N ?? 50000); b.Write((byte)1); b.Write((byte)16);
             b.Write((ushort)e.Message.Length); b.Write(Encoding.Unicode.GetBytes(e.Message));
             BVar(b, "standin"); BVar(b, ""); b.Write(1);
-            w.Write((byte)0xAA); w.Write((ushort)m.Length); w.Write(m.ToArray()); P.Done(w, 2, 0, 0);
+            w.Write((byte)0xAA); w.Write((ushort)m.Length); w.Write(m.ToArray()); Parser.Done(w, 2, 0, 0);
         }
     }
 
@@ -117,18 +117,18 @@ class Col { public string Name, Type; public int? Len, Prec, Scale; public bool 
 class Obj { public string Schema, Name; public int Id = ++Db.Ids; public List<Col> Cols; public List<Dictionary<string, object>> Rows = new(); public Obj On; public List<Tok> Body; }
 
 // Parses a batch and runs each statement as it is parsed; with run false it only parses.
-class P
+class Parser
 {
     static readonly Regex Rx = new(@"\s+|--[^\n]*|\[((?:[^\]]|\]\])*)\]|N?'((?:[^']|'')*)'|(\d+(?:\.\d+)?)|([@#]*[A-Za-z_][\w@#$]*)|(<>|!=|<=|>=|\S)");
     static readonly Tok End = new('e', "end of batch");
     readonly List<Tok> t; int i; readonly Ctx c; readonly BinaryWriter o;
 
-    public P(string sql, Ctx c, BinaryWriter o) : this(Rx.Matches(sql).Select(m =>
+    public Parser(string sql, Ctx c, BinaryWriter o) : this(Rx.Matches(sql).Select(m =>
         m.Groups[1].Success ? new Tok('q', m.Groups[1].Value.Replace("]]", "]")) :
         m.Groups[2].Success ? new Tok('s', m.Groups[2].Value.Replace("''", "'")) :
         m.Groups[3].Success ? new Tok('n', m.Value) : m.Groups[4].Success ? new Tok('w', m.Value) :
         m.Groups[5].Success ? new Tok('p', m.Value) : null).Where(x => x != null).ToList(), c, o) { }
-    P(List<Tok> t, Ctx c, BinaryWriter o) { this.t = t; this.c = c; this.o = o; }
+    Parser(List<Tok> t, Ctx c, BinaryWriter o) { this.t = t; this.c = c; this.o = o; }
 
     Tok At(int k) => k < t.Count ? t[k] : End;
     bool Is(string w) => At(i).K is 'w' or 'p' && Db.Eq(At(i).V, w);
@@ -160,7 +160,7 @@ class P
                 }
             case "EXEC": case "EXECUTE":
                 {
-                    if (Take("(")) { var e = Expr(); Need(")"); if (run) new P(Db.Str(e(c)), c, null).Batch(true); break; }
+                    if (Take("(")) { var e = Expr(); Need(")"); if (run) new Parser(Db.Str(e(c)), c, null).Batch(true); break; }
                     var proc = Id(); var a = Many(Expr);
                     if (run) Proc(proc, a.Select(f => Db.Str(f(c))).ToArray(), a[1](c));
                     break;
@@ -366,7 +366,7 @@ class P
     {
         var cols = tb.Cols.Select(x => x.Name).ToArray();
         foreach (var tr in Db.Objs.Where(x => x.On == tb).ToList())
-            new P(tr.Body, new Ctx(null, Db.Row(), new Rel(cols, ins), new Rel(cols, del), new HashSet<string>(upd, StringComparer.OrdinalIgnoreCase)), null).Batch(true);
+            new Parser(tr.Body, new Ctx(null, Db.Row(), new Rel(cols, ins), new Rel(cols, del), new HashSet<string>(upd, StringComparer.OrdinalIgnoreCase)), null).Batch(true);
     }
 
     Func<Ctx, bool> Where()
@@ -427,7 +427,7 @@ class P
             if (f == "GETDATE") return _ => DateTime.Now;
             if (f == "SCHEMA_ID") return x => SchemaId(Db.Str(a[0](x))) is int s and > 0 ? s : null;
             if (f != "OBJECT_ID") throw new Err(195, $"'{k.V}' is not a recognized built-in function name.");
-            return x => { var (s, n) = new P(Db.Str(a[0](x)), null, null).Name(); return Find(s, n)?.Id; };
+            return x => { var (s, n) = new Parser(Db.Str(a[0](x)), null, null).Name(); return Find(s, n)?.Id; };
         }
         var name = Id(); while (Take(".")) name = Id();
         return x => x.Row != null && x.Row.TryGetValue(name, out var v) ? v : throw new Err(207, $"Invalid column name '{name}'.");
